@@ -13,6 +13,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
+enum Mode { Auto, Region, Window, Screen }
+
 // Runs until Windows ends the session. Print Screen is taken over only
 // while the app is running — quit it and the key does what it always did.
 internal class Tray : IDisposable {
