@@ -39,7 +39,8 @@ internal class Picker : Form {
 		ShowInTaskbar = false;
 		DoubleBuffered = true;
 		Cursor = Cursors.Cross;
-		var panel = new FlowLayoutPanel { AutoSize = true, BackColor = SystemColors.Control };
+		var panel = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+			BackColor = SystemColors.Control };
 		var primary = Screen.PrimaryScreen.Bounds;
 		panel.Location = new Point(primary.X - shot.Area.X + 10, primary.Y - shot.Area.Y + 10);
 		string[] labels = { Localizer.Localize("Area", "Área", "Область"),
@@ -49,7 +50,9 @@ internal class Picker : Form {
 			// Labels rather than buttons, so no control takes the keys that the hook forwards.
 			var key = Keys.D1 + i;
 			var choice = new Label { Text = (i + 1) + " " + labels[i], AutoSize = true,
-				BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(6), Cursor = Cursors.Hand };
+				BorderStyle = BorderStyle.FixedSingle, Cursor = Cursors.Hand,
+				// Mono draws no label text through TextRenderer here, but it does through Graphics.
+				UseCompatibleTextRendering = true };
 			choice.Click += delegate { Command(key); };
 			panel.Controls.Add(choice);
 		}
