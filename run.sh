@@ -9,8 +9,8 @@ project=CaptureApp.csproj
 dotnet build "$project" -o out -nologo -v q
 gcc -shared -fPIC -O2 -o out/libwin32.so stubs/win32.c -lX11 -lXtst -l:libgdiplus.so.0 -lpthread
 cp stubs/CaptureApp.exe.config out/
-mkdir -p out/path
-cp stubs/record 'out/runtime\pythonw.exe'
+mkdir -p out/path out/runtime
+cp stubs/record out/runtime/pythonw.exe
 cp stubs/record out/path/explorer.exe
 cp stubs/record out/path/xdg-open
 export PATH="$PWD/out/path:$PATH" CAPTURE_LOG="$PWD/out/record.log" CAPTURE_SOUND="$PWD/out/sound.raw"
@@ -18,7 +18,7 @@ export ALSA_CONFIG_PATH="$PWD/stubs/asound.conf" DISPLAY="${DISPLAY:-:99}"
 if ! xdpyinfo >/dev/null 2>&1; then
 	Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp &
 	for i in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
-	trap 'kill %1 2>/dev/null' EXIT
+	trap 'kill $(jobs -p) 2>/dev/null' EXIT
 	trayer --align right >/dev/null 2>&1 &
 	sleep 0.5
 fi
@@ -26,5 +26,5 @@ if [ "${1-}" = test ]; then
 	packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 	mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" out/Tests.dll -parallel none
 else
-	mono out/CaptureApp.exe
+	cd out && mono CaptureApp.exe
 fi
