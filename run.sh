@@ -24,7 +24,7 @@ if ! xdpyinfo >/dev/null 2>&1; then
 fi
 if [ "${1-}" = test ]; then
 	packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-	mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" out/Tests.dll -parallel none
+	mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" out/Tests.dll -parallel none -noshadow
 else
 	cd out && mono CaptureApp.exe
 fi

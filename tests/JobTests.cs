@@ -39,12 +39,14 @@ public class JobTests {
 			key.DeleteValue("Language", false);
 		}
 		var ready = new ManualResetEvent(false);
+		Tray made = null;
 		thread = new Thread(delegate() {
-			using (tray = new Tray()) { ready.Set(); Application.Run(); }
+			using (made = new Tray()) { ready.Set(); Application.Run(); }
 		});
 		thread.SetApartmentState(ApartmentState.STA);
 		thread.Start();
-		ready.WaitOne();
+		ready.WaitOne(10000);
+		tray = made;
 		Until(() => Field<IntPtr>("hook") != IntPtr.Zero);
 	}
 
