@@ -8,13 +8,14 @@ project=CaptureApp.csproj
 [ "${1-}" = test ] && project=tests/Tests.csproj
 dotnet build "$project" -o out -nologo -v q
 gcc -shared -fPIC -O2 -o out/libwin32.so stubs/win32.c -lX11 -lXtst -l:libgdiplus.so.0 -lpthread
+gcc -shared -fPIC -DPIC -O2 -o out/libasound_module_pcm_capture.so stubs/sound.c -lasound
 cp stubs/CaptureApp.exe.config out/
 mkdir -p out/path out/runtime
 cp stubs/record out/runtime/pythonw.exe
 cp stubs/record out/path/explorer.exe
 cp stubs/record out/path/xdg-open
 export PATH="$PWD/out/path:$PATH" CAPTURE_LOG="$PWD/out/record.log" CAPTURE_SOUND="$PWD/out/sound.raw"
-export ALSA_CONFIG_PATH="$PWD/stubs/asound.conf" DISPLAY="${DISPLAY:-:99}"
+export ALSA_CONFIG_PATH="$PWD/stubs/asound.conf" ALSA_PLUGIN_DIR="$PWD/out" DISPLAY="${DISPLAY:-:99}"
 if ! xdpyinfo >/dev/null 2>&1; then
 	Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp &
 	for i in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done

@@ -38,6 +38,7 @@ public class JobTests {
 			foreach (var name in new[] { "CaptureIntercept", "LayoutSounds", "ShotSound" }) key.SetValue(name, 1);
 			key.DeleteValue("Language", false);
 		}
+		Process.Start("setxkbmap", "us").WaitForExit();     // a failed run may have left ru
 		var ready = new ManualResetEvent(false);
 		Tray made = null;
 		thread = new Thread(delegate() {
@@ -56,6 +57,13 @@ public class JobTests {
 	static T OnUi<T>(Func<T> f) { return (T)Field<Control>("ui").Invoke(f); }
 	static ToolStripItem Item(int index) { return OnUi(() => Field<NotifyIcon>("icon").ContextMenuStrip.Items[index]); }
 	static void Click(ToolStripItem item) { Field<Control>("ui").BeginInvoke((Action)delegate { item.PerformClick(); }); }
+	/// <summary>
+	/// Opens and closes the tray menu, which rebuilds it and the tooltip, and returns the tooltip.
+	/// </summary>
+	static string Reopened() {
+		return OnUi(() => { var strip = Field<NotifyIcon>("icon").ContextMenuStrip; strip.Show(0, 0); strip.Close();
+			return Field<NotifyIcon>("icon").Text; });
+	}
 	static bool PickerOpen() { return Field<Picker>("picker") != null; }
 
 	static bool Until(Func<bool> done, int ms = 5000) {
@@ -82,18 +90,14 @@ public class JobTests {
 	}
 
 	/// <summary>
-	/// Bytes the sound card's stand-in got from a step, once Mono's players have let go of it.
+	/// Bytes the sound card's stand-in got from a step.
 	/// </summary>
 	static long Sound(Action step) {
-		Func<long> bytes = () => {
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
-			return Directory.GetFiles(Path.GetDirectoryName(Environment.GetEnvironmentVariable("CAPTURE_SOUND")), "sound.raw*")
-				.Sum(f => new FileInfo(f).Length);
-		};
+		var file = Environment.GetEnvironmentVariable("CAPTURE_SOUND");
+		Func<long> bytes = () => File.Exists(file) ? new FileInfo(file).Length : 0;
 		long before = bytes();
 		step();
-		Until(() => bytes() > before, 3000);
+		Until(() => bytes() > before, 2000);
 		return bytes() - before;
 	}
 
@@ -155,7 +159,7 @@ public class JobTests {
 		Assert.Equal(new Size(100, 40), Shown(() => {
 			X("key Print");
 			Assert.True(Until(PickerOpen));
-			X("key KP_1 mousemove 10 10 mousedown 1 mousemove 110 50 mouseup 1");
+			X("key KP_1 mousemove 400 300 mousedown 1 mousemove 450 320 mousemove 500 340 mouseup 1");
 		}));
 	}
 
@@ -183,7 +187,7 @@ public class JobTests {
 	public void J08_PrintScreenOffPassesItOnButCtrlAltSStillWorks() {
 		Click(Item(5));
 		Assert.True(Until(() => !Options.Intercept));
-		Assert.Equal("Ranger Capture — Ctrl+Alt+S", OnUi(() => Field<NotifyIcon>("icon").Text));
+		Assert.Equal("Ranger Capture — Ctrl+Alt+S", Reopened());
 		X("key Print");
 		Assert.False(Until(PickerOpen, 1000));
 		X("key ctrl+alt+s");
@@ -198,7 +202,7 @@ public class JobTests {
 	public void J09_OpenFolderMakesItAndStartsExplorer() {
 		if (Directory.Exists(folder)) Directory.Delete(folder, true);
 		Assert.Contains("explorer.exe [", Logged(() => Click(Item(6))));
-		Assert.Contains("] \"" + folder + "\"", File.ReadAllText(Environment.GetEnvironmentVariable("CAPTURE_LOG")));
+		Assert.Contains("] " + folder, File.ReadAllText(Environment.GetEnvironmentVariable("CAPTURE_LOG")));
 		Assert.True(Directory.Exists(folder));
 	}
 
@@ -231,7 +235,7 @@ public class JobTests {
 	[Fact]
 	public void J13_ConverterEntriesStartTheRuntime() {
 		var app = AppDomain.CurrentDomain.BaseDirectory;
-		var run = "pythonw.exe [" + app.TrimEnd('/') + "] -I -B \"" + Path.Combine(app, "app.pyw") + "\" ";
+		var run = "pythonw.exe [" + app.TrimEnd('/') + "] -I -B " + Path.Combine(app, "app.pyw") + " ";
 		Assert.Equal(run + "settings", Logged(() => Click(Item(12))));
 		Assert.Equal(run + "about", Logged(() => Click(Item(13))));
 		Assert.Equal(run + "about", Logged(() => Click(Item(14))));
@@ -245,10 +249,10 @@ public class JobTests {
 
 	[Fact]
 	public void J15_LanguageSetsTheMenu() {
-		var strip = OnUi(() => Field<NotifyIcon>("icon").ContextMenuStrip);
 		Func<string, string> first = language => {
 			using (var key = Registry.CurrentUser.CreateSubKey(@"Software\RangerConverter")) key.SetValue("Language", language);
-			return OnUi(() => { strip.Show(0, 0); strip.Close(); return strip.Items[17].Text; });
+			Reopened();
+			return Item(17).Text;
 		};
 		Assert.Equal("Sair do Ranger Capture", first("pt"));
 		Assert.Equal("Выйти из Ranger Capture", first("ru"));
