@@ -64,7 +64,7 @@ public class JobTests {
 		return OnUi(() => { var strip = Field<NotifyIcon>("icon").ContextMenuStrip; strip.Show(0, 0); strip.Close();
 			return Field<NotifyIcon>("icon").Text; });
 	}
-	static bool PickerOpen() { return Field<Picker>("picker") != null; }
+	static bool PickerOpen() { var picker = Field<Picker>("picker"); return picker != null && OnUi(() => picker.Visible); }
 
 	static bool Until(Func<bool> done, int ms = 5000) {
 		for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < ms; Thread.Sleep(50))
@@ -140,6 +140,8 @@ public class JobTests {
 		});
 		Until(() => Native.SetForegroundWindow(OnUi(() => form.Handle)) && Native.GetForegroundWindow() != IntPtr.Zero);
 		Assert.Equal(new Size(300, 200), Shown(() => X("key alt+Print")));
+		// In Auto mode Enter takes the highlighted window.
+		Assert.Equal(new Size(300, 200), Shown(() => { X("key Print"); Assert.True(Until(PickerOpen)); X("mousemove 200 150 key Return"); }));
 		OnUi(() => { form.Close(); return 0; });
 	}
 
@@ -153,6 +155,11 @@ public class JobTests {
 		X("key Print");
 		Assert.True(Until(PickerOpen));
 		X("key Escape");
+		Assert.True(Until(() => !PickerOpen()));
+		// Enter takes the mark, but one a pixel wide counts as cancelled.
+		X("key Print");
+		Assert.True(Until(PickerOpen));
+		X("key 1 mousemove 600 300 mousedown 1 mousemove 601 400 mouseup 1 key Return");
 		Assert.True(Until(() => !PickerOpen()));
 		Thread.Sleep(300);
 		Assert.DoesNotContain(OnUi(() => Application.OpenForms.Cast<Form>().ToList()), f => f.Text.StartsWith("Ranger Capture"));
@@ -242,9 +249,14 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void J14_WebsiteStartsTheBrowser() {
-		Assert.Equal("xdg-open [" + Environment.CurrentDirectory + "] https://tools.converter-app.example/app/converter/",
-			Logged(() => Click(Item(15))));
+	public void J14_WebsiteStartsTheBrowserOrWarns() {
+		var line = Logged(() => Click(Item(15)));
+		if (line != "") {
+			Assert.Equal("xdg-open [" + Environment.CurrentDirectory + "] https://tools.converter-app.example/app/converter/", line);
+			return;
+		}
+		// Mono 6.8's shell execution never falls back to xdg-open (see README), so here the entry warns.
+		Assert.True(Until(() => OnUi(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "BalloonWindow"))));
 	}
 
 	[Fact]
