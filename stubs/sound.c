@@ -45,9 +45,10 @@ SND_PCM_PLUGIN_DEFINE_FUNC(capture) {
 	static const unsigned int access[] = { SND_PCM_ACCESS_RW_INTERLEAVED };
 	static const unsigned int formats[] = { SND_PCM_FORMAT_S16_LE };
 	const char *path = getenv("CAPTURE_SOUND");
-	card_t *card = calloc(1, sizeof *card);
+	card_t *card;
 	int err;
 	if (stream != SND_PCM_STREAM_PLAYBACK) return -EINVAL;
+	card = calloc(1, sizeof *card);
 	card->fd = open(path ? path : "/tmp/capture.raw", O_WRONLY | O_CREAT | O_APPEND, 0644);
 	card->io.version = SND_PCM_IOPLUG_VERSION;
 	card->io.name = "Ranger Capture sound card stand-in";
@@ -55,10 +56,14 @@ SND_PCM_PLUGIN_DEFINE_FUNC(capture) {
 	card->io.private_data = card;
 	card->io.poll_fd = card->fd;            /* a file is always ready to take more */
 	card->io.poll_events = POLLOUT;
-	if (card->fd < 0 || (err = snd_pcm_ioplug_create(&card->io, name, stream, mode)) < 0) {
-		if (card->fd >= 0) close(card->fd);
+	if (card->fd < 0) {
 		free(card);
-		return -EIO;
+		return -errno;
+	}
+	if ((err = snd_pcm_ioplug_create(&card->io, name, stream, mode)) < 0) {
+		close(card->fd);
+		free(card);
+		return err;
 	}
 	snd_pcm_ioplug_set_param_list(&card->io, SND_PCM_IOPLUG_HW_ACCESS, 1, access);
 	snd_pcm_ioplug_set_param_list(&card->io, SND_PCM_IOPLUG_HW_FORMAT, 1, formats);
