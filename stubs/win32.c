@@ -44,6 +44,8 @@ static Display *begin(void) {
 }
 static void end(void) { XSync(dpy, False); XSetErrorHandler(previous); }
 
+/* The root's child that holds w: under a window manager its frame, as Windows counts a top-level
+ * window's frame in its bounds. */
 static Window toplevel(Window w) {
 	Window root, parent, *children;
 	unsigned int n;

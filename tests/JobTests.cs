@@ -64,7 +64,13 @@ public class JobTests {
 		return OnUi(() => { var strip = Field<NotifyIcon>("icon").ContextMenuStrip; strip.Show(0, 0); strip.Close();
 			return Field<NotifyIcon>("icon").Text; });
 	}
-	static bool PickerOpen() { var picker = Field<Picker>("picker"); return picker != null && OnUi(() => picker.Visible); }
+	/// <summary>
+	/// The picker is shown and, once a window manager has framed it, on the screen.
+	/// </summary>
+	static bool PickerOpen() {
+		var picker = Field<Picker>("picker");
+		return picker != null && OnUi(() => picker.Visible && Native.IsWindowVisible(picker.Handle));
+	}
 
 	static bool Until(Func<bool> done, int ms = 5000) {
 		for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < ms; Thread.Sleep(50))
@@ -72,6 +78,11 @@ public class JobTests {
 		return done();
 	}
 
+	/// <summary>
+	/// Runs xdotool. A chain pauses after a press, before a release and between a move and a key:
+	/// the window manager holds a press back a moment and Mono hands on a motion late, so without
+	/// the pauses the picker may get them out of order.
+	/// </summary>
 	static void X(string args) {
 		var start = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
 		using (var process = Process.Start(start)) process.WaitForExit();
@@ -126,7 +137,7 @@ public class JobTests {
 		Assert.Equal(new Size(200, 150), Shown(() => {
 			Click(Item(1));
 			Assert.True(Until(PickerOpen));
-			X("mousemove 100 100 mousedown 1 mousemove 200 180 mousemove 300 250 mouseup 1");
+			X("mousemove 100 100 mousedown 1 sleep 0.1 mousemove 200 180 mousemove 300 250 sleep 0.1 mouseup 1");
 		}));
 	}
 
@@ -138,10 +149,12 @@ public class JobTests {
 			f.Show();
 			return f;
 		});
-		Until(() => Native.SetForegroundWindow(OnUi(() => form.Handle)) && Native.GetForegroundWindow() != IntPtr.Zero);
+		// On the UI thread, as the program makes its own calls: Xlib, under the stand-in, takes one
+		// thread at a time.
+		Until(() => OnUi(() => Native.SetForegroundWindow(form.Handle) && Native.GetForegroundWindow() != IntPtr.Zero));
 		Assert.Equal(new Size(300, 200), Shown(() => X("key alt+Print")));
 		// In Auto mode Enter takes the highlighted window.
-		Assert.Equal(new Size(300, 200), Shown(() => { X("key Print"); Assert.True(Until(PickerOpen)); X("mousemove 200 150 key Return"); }));
+		Assert.Equal(new Size(300, 200), Shown(() => { X("key Print"); Assert.True(Until(PickerOpen)); X("mousemove 200 150 sleep 0.1 key Return"); }));
 		OnUi(() => { form.Close(); return 0; });
 	}
 
@@ -159,14 +172,14 @@ public class JobTests {
 		// Enter takes the mark, but one a pixel wide counts as cancelled.
 		X("key Print");
 		Assert.True(Until(PickerOpen));
-		X("key 1 mousemove 600 300 mousedown 1 mousemove 601 400 mouseup 1 key Return");
+		X("key 1 mousemove 600 300 mousedown 1 sleep 0.1 mousemove 601 400 sleep 0.1 mouseup 1 key Return");
 		Assert.True(Until(() => !PickerOpen()));
 		Thread.Sleep(300);
 		Assert.DoesNotContain(OnUi(() => Application.OpenForms.Cast<Form>().ToList()), f => f.Text.StartsWith("Ranger Capture"));
 		Assert.Equal(new Size(100, 40), Shown(() => {
 			X("key Print");
 			Assert.True(Until(PickerOpen));
-			X("key KP_1 mousemove 400 300 mousedown 1 mousemove 450 320 mousemove 500 340 mouseup 1");
+			X("key KP_1 mousemove 400 300 mousedown 1 sleep 0.1 mousemove 450 320 mousemove 500 340 sleep 0.1 mouseup 1");
 		}));
 	}
 
