@@ -56,6 +56,7 @@ internal class Tray : IDisposable {
 	readonly LayoutWatcher layouts;
 	readonly Control ui = new Control();  // crosses into the UI thread
 	bool shotSound = Options.ShotSound;
+	Font bold;                     // the default entry's font, made once for every rebuild
 
 	public Tray() {
 		// Forces the handle to exist now, on the main thread. BeginInvoke calls from the hook
@@ -92,10 +93,13 @@ internal class Tray : IDisposable {
 	/// </summary>
 	void BuildMenu() {
 		var m = icon.ContextMenuStrip;
+		var old = new ToolStripItem[m.Items.Count];
+		m.Items.CopyTo(old, 0);
 		m.Items.Clear();
+		foreach (var item in old) item.Dispose();   // with the drop-down of "Listen to the sounds"
 		var auto = m.Items.Add(Localizer.Localize("Take screenshot", "Capturar tela", "Снимок экрана") + "\tPrtSc",
 			null, delegate { Start(Mode.Auto); });
-		auto.Font = new Font(m.Font, FontStyle.Bold);
+		auto.Font = bold ?? (bold = new Font(m.Font, FontStyle.Bold));
 		m.Items.Add(Localizer.Localize("Area", "Área", "Область"), null, delegate { Start(Mode.Region); });
 		m.Items.Add(Localizer.Localize("Window", "Janela", "Окно") + "\tAlt+PrtSc", null,
 			delegate { Start(Mode.Window); });
