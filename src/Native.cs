@@ -92,7 +92,7 @@ internal static class Native {
 	/// Reads into a 64-character buffer, so longer class names come back cut short.
 	/// </summary>
 	public static string ClassName(IntPtr hwnd) {
-		var name = new System.Text.StringBuilder(64);
+		var name = new StringBuilder(64);
 		GetClassName(hwnd, name, name.Capacity);
 		return name.ToString();
 	}

@@ -23,7 +23,7 @@ internal static class Options {
 				// Pictures.
 				if (!string.IsNullOrEmpty(value)) return value;
 			}
-			return System.IO.Path.Combine(
+			return Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
 				"Ranger 3D Capture");
 		}

@@ -214,7 +214,7 @@ internal class Tray : IDisposable {
 				|| key.vkCode >= 0x61 && key.vkCode <= 0x64)) {               // numpad 1-4
 				// Both down and up are swallowed, but only the down is forwarded, so each press
 				// gives one command.
-				if (down) ui.BeginInvoke((Action)(delegate { open.Command((Keys)key.vkCode); }));
+				if (down) ui.BeginInvoke((Action)delegate { open.Command((Keys)key.vkCode); });
 				return (IntPtr)1;     // the shot belongs to the panel, not to the desktop
 			}
 			if (key.vkCode == VK_SNAPSHOT && intercept) {
