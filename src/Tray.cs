@@ -122,13 +122,13 @@ internal class Tray : IDisposable {
 			System.IO.Directory.CreateDirectory(Options.Folder);
 			System.Diagnostics.Process.Start("explorer.exe", "\"" + Options.Folder + "\""); });
 		m.Items.Add(new ToolStripSeparator());
-		var layouts = new ToolStripMenuItem(Localizer.Localize("Sound on keyboard layout change",
+		var layoutSounds = new ToolStripMenuItem(Localizer.Localize("Sound on keyboard layout change",
 			"Som ao mudar o idioma do teclado", "Звук при смене раскладки"));
-		layouts.Checked = this.layouts.Enabled;
-		layouts.Click += delegate {
-			this.layouts.Enabled = !this.layouts.Enabled;
-			Options.LayoutSounds = this.layouts.Enabled; };
-		m.Items.Add(layouts);
+		layoutSounds.Checked = layouts.Enabled;
+		layoutSounds.Click += delegate {
+			layouts.Enabled = !layouts.Enabled;
+			Options.LayoutSounds = layouts.Enabled; };
+		m.Items.Add(layoutSounds);
 		var sound = new ToolStripMenuItem(Localizer.Localize("Sound on screenshot", "Som ao capturar",
 			"Звук снимка экрана"));
 		sound.Checked = shotSound;
